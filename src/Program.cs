@@ -284,9 +284,9 @@ namespace BrotherDrucker
                 {
                     Console.WriteLine("\n📐 Verfügbare Papierformate:");
                     Console.WriteLine("============================");
-                    var pd = new PrintDocument();
-                    pd.PrinterSettings.PrinterName = config.PrinterName;
-                    foreach (PaperSize size in pd.PrinterSettings.PaperSizes)
+                    var formatDocument = new PrintDocument();
+                    formatDocument.PrinterSettings.PrinterName = config.PrinterName;
+                    foreach (PaperSize size in formatDocument.PrinterSettings.PaperSizes)
                     {
                         // PaperSize dimensions are in hundredths of an inch. For example, 244 /
                         // 100 * 25.4 = 61.98 mm.
