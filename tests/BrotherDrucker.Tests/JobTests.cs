@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+// Alle Läufe teilen die Warteschlange und die temporäre Bilddatei des Programms.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BrotherDrucker.Tests
+{
+    // Startet das gebaute BrotherDrucker.exe unter mono gegen die CUPS-Warteschlange aus stubs/printer.
+    public class JobTests
+    {
+        const string Drucker = "Brother_QL-720NW";
+        static readonly string Basis = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string Etikett = Path.Combine(Basis, "data", "Etikett.lbx");
+
+        static (int Code, string Ausgabe) Starte(params string[] args)
+        {
+            return Prozess("mono", new[] { Path.Combine(Basis, "BrotherDrucker.exe") }.Concat(args));
+        }
+
+        static (int Code, string Ausgabe) Prozess(string programm, IEnumerable<string> args)
+        {
+            var info = new ProcessStartInfo(programm, string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = Basis
+            };
+            using (var prozess = Process.Start(info))
+            {
+                string ausgabe = prozess.StandardOutput.ReadToEnd();
+                prozess.WaitForExit();
+                return (prozess.ExitCode, ausgabe);
+            }
+        }
+
+        static int FertigeAuftraege()
+        {
+            return Prozess("lpstat", new[] { "-W", "completed", "-o", Drucker }).Ausgabe
+                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+        }
+
+        // Wartet, bis CUPS die erwartete Zahl fertiger Aufträge meldet (höchstens 30 s).
+        static int WarteAufAuftraege(int erwartet)
+        {
+            int anzahl = FertigeAuftraege();
+            for (int i = 0; i < 60 && anzahl < erwartet; i++)
+            {
+                Thread.Sleep(500);
+                anzahl = FertigeAuftraege();
+            }
+            return anzahl;
+        }
+
+        [Fact]
+        public void HilfeZeigtVerwendung()
+        {
+            var (code, ausgabe) = Starte("--help");
+            Assert.Equal(0, code);
+            Assert.Contains("VERWENDUNG:", ausgabe);
+        }
+
+        [Fact]
+        public void DruckerListeZeigtWarteschlange()
+        {
+            var (code, ausgabe) = Starte("-t", Etikett, "-p", Drucker, "--list-printers");
+            Assert.Equal(0, code);
+            Assert.Contains("  • " + Drucker, ausgabe);
+        }
+
+        [Fact]
+        public void FormatListeZeigtPapierformate()
+        {
+            var (code, ausgabe) = Starte("-t", Etikett, "-p", Drucker, "--list-formats");
+            Assert.Equal(0, code);
+            Assert.Contains("62mm x 29mm", ausgabe);
+            Assert.Contains("(62.0mm x 29.0mm)", ausgabe);
+        }
+
+        [Fact]
+        public void VariablenListeZeigtObjekte()
+        {
+            var (code, ausgabe) = Starte("-t", Etikett, "-p", Drucker, "--list-vars");
+            Assert.Equal(0, code);
+            Assert.Contains("  • Text1", ausgabe);
+            Assert.Contains("  • Text2", ausgabe);
+        }
+
+        [Fact]
+        public void DruckSendetJedeKopieAlsAuftrag()
+        {
+            int vorher = FertigeAuftraege();
+            var (code, ausgabe) = Starte("-t", Etikett, "-p", Drucker, "-v", "Text1=Hallo Welt", "-v", "Text2=Zeile 2", "-c", "2", "-d");
+            Assert.Equal(0, code);
+            Assert.Contains("Papierformat: 62mm\n", ausgabe);
+            Assert.Equal(vorher + 2, WarteAufAuftraege(vorher + 2));
+        }
+    }
+}
