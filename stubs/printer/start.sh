@@ -9,7 +9,7 @@ here=$(cd "$(dirname "$0")" && pwd)
 if ! grep -q '^FileDevice Yes' /etc/cups/cups-files.conf; then
     echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
     pkill -x cupsd || true
-    sleep 1
+    while pgrep -x cupsd > /dev/null; do sleep 0.2; done
 fi
 
 # cupsd starten, wenn er nicht läuft (kein Init-System)
