@@ -14,11 +14,11 @@ namespace BrotherDrucker.Tests
     // Startet das gebaute BrotherDrucker.exe unter mono gegen die CUPS-Warteschlange aus stubs/printer.
     public class JobTests
     {
-        const string Drucker = "Brother_QL-720NW";
-        static readonly string Basis = AppDomain.CurrentDomain.BaseDirectory;
+        internal const string Drucker = "Brother_QL-720NW";
+        internal static readonly string Basis = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Etikett = Path.Combine(Basis, "data", "Etikett.lbx");
 
-        static (int Code, string Ausgabe) Starte(params string[] args)
+        internal static (int Code, string Ausgabe) Starte(params string[] args)
         {
             return Prozess("mono", new[] { Path.Combine(Basis, "BrotherDrucker.exe") }.Concat(args));
         }
@@ -39,20 +39,28 @@ namespace BrotherDrucker.Tests
             }
         }
 
-        static int FertigeAuftraege()
+        // Nummern der Aufträge der Warteschlange ("all" oder "completed").
+        static int[] Auftraege(string welche)
         {
-            return Prozess("lpstat", new[] { "-W", "completed", "-o", Drucker }).Ausgabe
-                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+            return Prozess("lpstat", new[] { "-W", welche, "-o", Drucker }).Ausgabe
+                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(zeile => int.Parse(zeile.Split(' ')[0].Substring(Drucker.Length + 1)))
+                .ToArray();
         }
 
-        // Wartet, bis CUPS die erwartete Zahl fertiger Aufträge meldet (höchstens 30 s).
-        static int WarteAufAuftraege(int erwartet)
+        internal static int LetzterAuftrag()
         {
-            int anzahl = FertigeAuftraege();
+            return Auftraege("all").DefaultIfEmpty(0).Max();
+        }
+
+        // Wartet, bis CUPS die erwartete Zahl neuer Aufträge fertig meldet (höchstens 30 s).
+        static int WarteAufAuftraege(int seit, int erwartet)
+        {
+            int anzahl = Auftraege("completed").Count(nummer => nummer > seit);
             for (int i = 0; i < 60 && anzahl < erwartet; i++)
             {
                 Thread.Sleep(500);
-                anzahl = FertigeAuftraege();
+                anzahl = Auftraege("completed").Count(nummer => nummer > seit);
             }
             return anzahl;
         }
@@ -94,11 +102,11 @@ namespace BrotherDrucker.Tests
         [Fact]
         public void DruckSendetJedeKopieAlsAuftrag()
         {
-            int vorher = FertigeAuftraege();
+            int letzter = LetzterAuftrag();
             var (code, ausgabe) = Starte("-t", Etikett, "-p", Drucker, "-v", "Text1=Hallo Welt", "-v", "Text2=Zeile 2", "-c", "2", "-d");
             Assert.Equal(0, code);
             Assert.Contains("Papierformat: 62mm\n", ausgabe);
-            Assert.Equal(vorher + 2, WarteAufAuftraege(vorher + 2));
+            Assert.Equal(2, WarteAufAuftraege(letzter, 2));
         }
     }
 }
