@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -29,8 +30,11 @@ namespace BrotherDrucker.Tests
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
+                StandardOutputEncoding = Encoding.UTF8,
                 WorkingDirectory = Basis
             };
+            // Ausgabe wie in einem UTF-8-Terminal, auch wenn die Umgebung keine Sprache setzt
+            info.EnvironmentVariables["LANG"] = "C.UTF-8";
             using (var prozess = Process.Start(info))
             {
                 string ausgabe = prozess.StandardOutput.ReadToEnd();

@@ -65,7 +65,7 @@ namespace BrotherDrucker.Tests
         [Theory]
         [InlineData("Template-Datei muss angegeben werden", "-p", Drucker)]
         [InlineData("Template-Datei nicht gefunden: ", "-t", "data/Gibtsnicht", "-p", Drucker)]
-        [InlineData("Konnte Template nicht ", "-t", "BrotherDrucker.exe", "-p", Drucker)]
+        [InlineData("Konnte Template nicht öffnen", "-t", "BrotherDrucker.exe", "-p", Drucker)]
         [InlineData("Konnte Drucker nicht setzen: Gibtsnicht", "-t", "data/Etikett.lbx", "-p", "Gibtsnicht", "--list-printers")]
         public void FehlerBeendetMitCode1(string meldung, params string[] args)
         {
