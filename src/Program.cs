@@ -595,12 +595,12 @@ namespace BrotherDrucker
                                     Console.WriteLine($"   ✓ Width: '{size.Width}'");
                                 }
                                 // Create a new PaperSize instance instead of copying the instance of size.
-                                // Set size.Height explicitly, 
+                                // Set the height to the label's length explicitly (hundredths of an inch),
                                 // otherwise the given size's height may be very small and parts are cut off.
                                 var newPaperSize = new PaperSize
                                 {
-                                    Height = 114,
-                                    Width = 244,
+                                    Height = (int)Math.Round(labelHeightMm / 25.4 * 100),
+                                    Width = size.Width,
                                     PaperName = size.PaperName,
                                     RawKind = size.RawKind
                                 };

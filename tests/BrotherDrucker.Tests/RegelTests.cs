@@ -32,7 +32,8 @@ namespace BrotherDrucker.Tests
         [InlineData(62, 29, "62MM X 100MM", "Papierformat: 62mm x 100mm\n", "KEIN Endlosformat")]
         [InlineData(62, 29, "99mm", "Format '99mm' nicht gefunden, nutze Automatik", "Papierformat: 62mm\n")]
         [InlineData(100, 100, "", "Nutze Standard-Format des Druckers")]
-        [InlineData(62, 20, "", "Papierformat: 62mm\n", "Endlos-Format erweitert auf: 496x231 Pixel")]
+        [InlineData(29, 90, "", "Papierformat: 29mm\n", "Seite: 114x354,")]
+        [InlineData(62, 20, "62mm", "Papierformat: 62mm\n", "Endlos-Format erweitert auf: 496x797 Pixel")]
         public void PapierformatWahl(int breiteMm, int hoeheMm, string format, params string[] erwartet)
         {
             var args = new List<string> { "-t", SchreibeEtikett(breiteMm, hoeheMm), "-p", Drucker, "-d" };
