@@ -622,7 +622,7 @@ namespace BrotherDrucker
                         string firstEntry = size.PaperName.Trim().ToLower();
                         
                         // Ignoriere Tray-Namen und spezielle Länder-Formate
-                        if (firstEntry.Contains("mm x") && !firstEntry.Contains(" x 2") && !firstEntry.Contains(" x 3") && !firstEntry.Contains(" x 4") && !firstEntry.Contains("dia"))
+                        if (firstEntry.Contains("mm x") && !firstEntry.Contains("dia"))
                         {
                             // Format ist "X mm x Y mm"
                             var matches = Regex.Matches(firstEntry, @"(\d+)\s*mm");
