@@ -9,11 +9,12 @@ here=$(cd "$(dirname "$0")" && pwd)
 if ! grep -q '^FileDevice Yes' /etc/cups/cups-files.conf; then
     echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
     pkill -x cupsd || true
-    while pgrep -x cupsd > /dev/null; do sleep 0.2; done
+    while pgrep -x -r R,S,D,T cupsd > /dev/null; do sleep 0.2; done
 fi
 
-# cupsd starten, wenn er nicht läuft (kein Init-System)
-if ! pgrep -x cupsd > /dev/null; then
+# cupsd starten, wenn er nicht läuft (kein Init-System); ein beendeter cupsd, den
+# noch niemand abgeholt hat (Zombie, Zustand Z), zählt nicht
+if ! pgrep -x -r R,S,D,T cupsd > /dev/null; then
     cupsd
 fi
 for i in $(seq 1 30); do
