@@ -619,13 +619,13 @@ namespace BrotherDrucker
                     
                     foreach (PaperSize size in pd.PrinterSettings.PaperSizes)
                     {
-                        string firstEntry = size.PaperName.Trim().ToLower();
+                        string paperName = size.PaperName.Trim().ToLower();
                         
                         // Ignoriere Tray-Namen und spezielle Länder-Formate
-                        if (firstEntry.Contains("mm x") && !firstEntry.Contains("dia"))
+                        if (paperName.Contains("mm x") && !paperName.Contains("dia"))
                         {
                             // Format ist "X mm x Y mm"
-                            var matches = Regex.Matches(firstEntry, @"(\d+)\s*mm");
+                            var matches = Regex.Matches(paperName, @"(\d+)\s*mm");
                             if (matches.Count >= 2 && 
                                 int.TryParse(matches[0].Groups[1].Value, out int paperWidth) &&
                                 int.TryParse(matches[1].Groups[1].Value, out int paperHeight))
