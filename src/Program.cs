@@ -371,8 +371,7 @@ namespace BrotherDrucker
                 int dpi = 203;  // Brother QL Druckauflösung
                 
                 // The export resolution is the same 203 dpi used by the pixel-to-mm conversions in
-                // WählePapierformat and for the continuous-roll height. Changing it here alone
-                // would shift the width match.
+                // WählePapierformat. Changing it here alone would shift the width match.
                 bool exported = doc.Export(
                     ExportType.bexPAF,
                     tempImagePath,
@@ -416,7 +415,7 @@ namespace BrotherDrucker
                     // Bei Endlos-Format: Sicherstellen, dass Bild vollständig ist
                     // Das Template hat oft Padding auf beiden Seiten
                     // Wir müssen sicherstellen, dass nichts abgeschnitten wird
-                    int expectedHeightPixels = (int)(selectedFormat.Height / 100.0 * 203);
+                    int expectedHeightPixels = (int)(selectedFormat.Height / 100.0 * dpi);
                     if (config.Debug)
                     {
                         Console.WriteLine($"→ Wir nutzen Endlosformat({selectedFormat.PaperName}), selectedFormat.Height: {selectedFormat.Height}, expectedHeightPixels: {expectedHeightPixels}  !");
