@@ -455,9 +455,7 @@ namespace BrotherDrucker
                 pd.DefaultPageSettings.Landscape = false;
 
                 // Bild mit korrekter Größe zeichnen
-                bool debugMode = config.Debug;
-                // The handler runs once per Print call and draws the same printImage each time. It
-                // reads the debug flag from a local copy.
+                // The handler runs once per Print call and draws the same printImage each time.
                 pd.PrintPage += (sender, e) =>
                 {
                     // Berechne Skalierung um das Bild in die Seite zu passen
@@ -483,7 +481,7 @@ namespace BrotherDrucker
                     
                     e.Graphics.DrawImage(printImage, destRect);
                     
-                    if (debugMode)
+                    if (config.Debug)
                     {
                         Console.WriteLine($"Seite: {pageWidth}x{pageHeight}, Bild skaliert: {displayWidth:F0}x{displayHeight:F0}, Position: ({displayX:F0},{displayY:F0})");
                     }
