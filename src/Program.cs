@@ -594,14 +594,13 @@ namespace BrotherDrucker
                                 // Create a new PaperSize instance instead of copying the instance of size.
                                 // Set the height to the label's length explicitly (hundredths of an inch),
                                 // otherwise the given size's height may be very small and parts are cut off.
-                                var newPaperSize = new PaperSize
+                                return new PaperSize
                                 {
                                     Height = (int)Math.Round(labelHeightMm / 25.4 * 100),
                                     Width = size.Width,
                                     PaperName = size.PaperName,
                                     RawKind = size.RawKind
                                 };
-                                return newPaperSize;
                             }
                         }
                     }
